@@ -333,7 +333,9 @@ namespace ConversioneVideo
                 // the mode is already selected, and the handler ignores changes made before the
                 // window is loaded.
                 cmbPresetRes.Visibility = Visibility.Visible; spCustomRes.Visibility = Visibility.Collapsed;
-                cmbPresetRes.SelectedItem = $"{o.PresetWidth}×{o.PresetHeight}";
+                // The item is matched without its suffix, so 1080×1920 finds "1080×1920 (vertical)".
+                cmbPresetRes.SelectedItem = cmbPresetRes.Items.Cast<string>()
+                    .FirstOrDefault(i => i.Split(' ')[0] == $"{o.PresetWidth}×{o.PresetHeight}") ?? cmbPresetRes.SelectedItem;
             }
             else if (o.ResolutionMode == ResolutionMode.Custom)
             {
@@ -402,8 +404,9 @@ namespace ConversioneVideo
             w = 1920; h = 1080;
             if (string.IsNullOrWhiteSpace(input)) return;
             // The "×" sign used by the combo items is turned into ASCII x, and ToLowerInvariant
-            // folds "X" too, so both separators split the same way.
-            var parts = input.Replace("×", "x").ToLowerInvariant().Split('x');
+            // folds "X" too, so both separators split the same way. A suffix after a space, as in
+            // "1080×1920 (vertical)", is dropped first.
+            var parts = input.Split(' ')[0].Replace("×", "x").ToLowerInvariant().Split('x');
             if (parts.Length == 2)
             {
                 int.TryParse(parts[0], out w);
