@@ -155,7 +155,7 @@ namespace ConversioneVideo.Tests
             foreach (var svc in new[] { new FfmpegService("", Which("ffprobe")), new FfmpegService(Which("ffmpeg"), "/nowhere/ffprobe") })
             {
                 Assert.False(svc.CheckBinaries(out string err));
-                Assert.Contains(svc.FfmpegPath == "" ? "ffmpeg" : "ffprobe", err);
+                Assert.StartsWith(svc.FfmpegPath == "" ? "ffmpeg was not found" : "ffprobe was not found", err);
             }
         }
 
