@@ -78,6 +78,8 @@ namespace ConversioneVideo.Tests
             o.TrimStart = "00:00:01";
             o.TrimEnd = "00:00:03";
             o.Mute = true;
+            o.QualityMode = QualityMode.BitrateKbps;
+            o.QualityLevel = QualityLevel.Low;
             var progress = new Reports();
 
             string output = await Convert(o, "video.mp4", progress);
@@ -86,6 +88,7 @@ namespace ConversioneVideo.Tests
             Assert.Equal(("120", "160", "10/1"), (v["width"], v["height"], v["r_frame_rate"]));
             Assert.InRange(double.Parse(v["duration"], System.Globalization.CultureInfo.InvariantCulture), 1.9, 2.1);
             Assert.False(Probe(output, "a").ContainsKey("codec_name"));
+            Assert.Matches("rc=abr .*bitrate=1000 ", X264Settings(output));
             // ffmpeg's last time= trails the end by a few frames; over the whole 4 s clip it would stay under 50%
             Assert.InRange(progress.Items.Max(r => r.pct), 75, 100);
             Assert.Contains(progress.Items, r => r.pct < 0 && r.line.Contains("Stream"));
@@ -118,6 +121,7 @@ namespace ConversioneVideo.Tests
             o.WatermarkPosition = "Bottom-Left";
             o.WatermarkOpacity = 100;
             o.SubtitlePath = _clips.Subs;
+            o.QualityLevel = QualityLevel.High;
 
             string output = await Convert(o, "burned.mkv");
 
@@ -129,6 +133,7 @@ namespace ConversioneVideo.Tests
             // The black clip has nothing bright but the subtitle text near the bottom center
             int bright = Enumerable.Range(200, 35).Sum(y => Enumerable.Range(80, 160).Count(x => pixel(x, y)[0] > 150));
             Assert.True(bright > 20, $"{bright} bright pixels");
+            Assert.Contains("crf=18.0", X264Settings(output));
         }
 
         [Fact]
@@ -213,6 +218,9 @@ namespace ConversioneVideo.Tests
             Assert.Equal(0, await _svc.RunAsync(o, progress, ct, outputOverride: output));
             return output;
         }
+
+        // x264 writes the settings it encoded with into the stream
+        private static string X264Settings(string file) => System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(file));
 
         private static Dictionary<string, string> Probe(string file, string stream)
         {
