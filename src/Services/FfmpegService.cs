@@ -144,7 +144,7 @@ namespace ConversioneVideo.Services
                 a.AddRange(new[] { "-map", vmap });
                 if (!o.Mute) a.AddRange(new[] { "-map", "0:a:0?" });
 
-                if (!string.IsNullOrWhiteSpace(o.FrameRate) && o.FrameRate != "Original") a.AddRange(new[] { "-r", o.FrameRate });
+                if (IsSet(o.FrameRate)) a.AddRange(new[] { "-r", o.FrameRate });
                 if (o.ForceYuv420p) a.AddRange(new[] { "-pix_fmt", "yuv420p" });
                 a.AddRange(VideoCodec(o));
             }
@@ -219,6 +219,7 @@ namespace ConversioneVideo.Services
             return a.ToArray();
         }
 
+        // Combo values kept as text: "Original" (or nothing) means leave as it is
         private static bool IsSet(string comboValue)
         {
             return !string.IsNullOrWhiteSpace(comboValue) && comboValue != "Original";
