@@ -113,7 +113,7 @@ namespace ConversioneVideo
             // offered only while the queue is empty and nothing is running.
             btnStart.IsEnabled = !hasQueue && !converting;   // if the queue is empty, "Start" enabled
             btnStartQueue.IsEnabled = hasQueue && !converting;
-            btnCancel.IsEnabled = hasQueue; // you can cancel when the queue is filled
+            btnCancel.IsEnabled = hasQueue || converting; // you can cancel when the queue is filled or a run is going
         }
 
         // === Initialization UI ===
@@ -542,6 +542,7 @@ namespace ConversioneVideo
             // progress UI
             pb.Value = 0; lblPct.Text = "0%";
             _cts = new CancellationTokenSource();
+            UpdateButtonsState();
             UpdateStatus("Converting...");
             var progress = new Progress<(double pct, string line)>(t =>
             {
@@ -558,8 +559,8 @@ namespace ConversioneVideo
                 }
             });
 
-            // exit starts at -1, so a cancellation caught below is reported as Canceled/Failed,
-            // never as success.
+            // exit starts at -1, so a cancellation or an error caught below is reported as
+            // Canceled/Failed, never as success.
             int exit = -1;
             try
             {
@@ -568,8 +569,8 @@ namespace ConversioneVideo
                 Directory.CreateDirectory(opt.OutputFolder);
                 exit = await _svc.RunAsync(opt, progress, _cts.Token, outputOverride: outPath);
             }
-            catch (OperationCanceledException) { exit = -1; }
-            finally { _cts = null; }
+            catch (Exception) { exit = -1; }
+            finally { _cts = null; UpdateButtonsState(); }
 
             // Only exit code 0 counts as success.
             if (exit == 0)
@@ -740,7 +741,8 @@ namespace ConversioneVideo
                     var opt = ConversionOptions.Clone(baseOpt);
                     opt.InputPath = f;
                     // Ensure folder exists
-                    Directory.CreateDirectory(opt.OutputFolder);
+                    try { Directory.CreateDirectory(opt.OutputFolder); }
+                    catch (Exception ex) { MessageBox.Show("Failed to create output folder: " + ex.Message); return; }
 
                     var output = FfmpegService.SuggestOutputPath(opt);
                     _queue.Add(new QueueItem { Input = f, Output = output, Options = ConversionOptions.Clone(opt) });
