@@ -83,7 +83,7 @@ namespace ConversioneVideo
                 System.IO.Path.Combine(baseDir, "ffmpeg", "ffmpeg.exe"),
                 System.IO.Path.Combine(baseDir, "ffmpeg", "bin", "ffmpeg.exe")
             };
-            var fpmCandidates = new[]
+            var ffpCandidates = new[]
             {
                 System.IO.Path.Combine(baseDir, "ffprobe.exe"),
                 System.IO.Path.Combine(baseDir, "ffmpeg", "ffprobe.exe"),
@@ -93,7 +93,7 @@ namespace ConversioneVideo
             // The first existing candidate wins, so a copy next to the exe beats ffmpeg\ and
             // ffmpeg\bin\. No match yields "".
             var ff = ffmCandidates.FirstOrDefault(System.IO.File.Exists) ?? "";
-            var fp = fpmCandidates.FirstOrDefault(System.IO.File.Exists) ?? "";
+            var fp = ffpCandidates.FirstOrDefault(System.IO.File.Exists) ?? "";
 
             return (ff, fp);
         }
@@ -701,12 +701,12 @@ namespace ConversioneVideo
             if (!ValidateBeforeStart(opt)) return;
 
             // ricalcola l'output ESATTO in base ai parametri correnti (include formato .mp4/.avi/.mov/.mkv/.webm)
-            string mixedOutput = FfmpegService.SuggestOutputPath(opt);
+            string outPath = FfmpegService.SuggestOutputPath(opt);
 
             _queue.Add(new QueueItem
             {
                 Input = opt.InputPath,
-                Output = mixedOutput,
+                Output = outPath,
                 Options = ConversionOptions.Clone(opt)
             });
 
