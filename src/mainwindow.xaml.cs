@@ -46,12 +46,10 @@ namespace ConversioneVideo
 
             // Autodiscovery (prima del servizio FFmpeg)
             var found = AutoDetectFfTools();
-            var ffm = found.ff;
-            var ffp = found.fp;
 
             // Empty paths reach the service when nothing was found. Every conversion calls
             // CheckBinaries first and warns instead of running.
-            _svc = new FfmpegService(ffm, ffp);
+            _svc = new FfmpegService(found.ff, found.fp);
 
             // UI init
             InitUI();
