@@ -421,7 +421,7 @@ namespace ConversioneVideo
             {
                 txtInput.Text = ofd.FileName;
 
-                // ✅ Default output automatic: if Empty, put it in the folder of the source file
+                // Default output automatic: if Empty, put it in the folder of the source file
                 if (string.IsNullOrWhiteSpace(txtOutputFolder.Text))
                 {
                     var dir = Path.GetDirectoryName(ofd.FileName);
